@@ -195,11 +195,11 @@ public static class CawCanonicalizer
 
         foreach (var variable in variables.OfType<JObject>())
         {
-            // A non-string varType counts as absent, so for example a numeric varType with no type
-            // is overwritten with "text".
+            // A numeric varType, such as a native code without a name, is a type of its own and is
+            // kept; any other non-string varType counts as absent.
             var varType = variable["varType"] is { Type: JTokenType.String } token ? variable.Value<string>("varType") : null;
             var type = variable["type"];
-            if (string.IsNullOrWhiteSpace(varType) && type == null)
+            if (string.IsNullOrWhiteSpace(varType) && type == null && variable["varType"] is not { Type: JTokenType.Integer })
             {
                 variable["varType"] = "text";
             }

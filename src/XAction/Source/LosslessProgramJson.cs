@@ -41,7 +41,7 @@ public static class LosslessProgramJson
             return Read(document.RootElement) as JObject
                 ?? throw new JsonReaderException("Native program JSON must be an object.");
         }
-        catch (JsonException ex)
+        catch (System.Text.Json.JsonException ex)
         {
             throw new JsonReaderException($"Invalid native program JSON: {ex.Message}", ex);
         }

@@ -77,7 +77,7 @@ internal static class ProgramSourceLocations
     /// Returns "" or a suffix such as " (path steps[0]; line 3; keys [a])" that is added directly
     /// after message text.
     /// </summary>
-    public static string FormatStepContext(JToken? step, string path)
+    public static string FormatStepContext(JToken? step, string path = "")
     {
         var parts = new List<string>();
         if (!string.IsNullOrWhiteSpace(path))

@@ -1,0 +1,43 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using QuickerRpc.AgentModel.Search;
+
+namespace QuickerRpc.AgentModel.Catalog;
+
+/// <summary>The process-wide index that <see cref="FontAwesomeIconSearch.Search"/> ranks icons with.</summary>
+public static class FontAwesomeIconSearchIndex
+{
+    private static readonly object Gate = new();
+    private static IReadOnlyList<FontAwesomeIconEntry>? _published;
+
+    /// <summary>Publishes the catalogue, again whenever another catalogue instance is handed in.</summary>
+    public static void EnsurePublished(IReadOnlyList<FontAwesomeIconEntry> catalog)
+    {
+        if (catalog is null) throw new ArgumentNullException(nameof(catalog));
+        lock (Gate)
+        {
+            _published = catalog;
+        }
+    }
+
+    /// <summary>Entries scoring above 0, highest first, ties by name ignoring case, at most limit.</summary>
+    public static IReadOnlyList<SearchHit> Search(string query, int limit)
+    {
+        IReadOnlyList<FontAwesomeIconEntry> entries;
+        lock (Gate)
+        {
+            entries = _published ?? throw new InvalidOperationException("No icon catalogue has been published.");
+        }
+
+        var normalized = FontAwesomeIconSearch.Normalize(query);
+        return entries
+            .Select(entry => (Entry: entry, Score: FontAwesomeIconSearch.ComputeScore(entry, normalized)))
+            .Where(row => row.Score > 0)
+            .OrderByDescending(row => row.Score)
+            .ThenBy(row => row.Entry.Name, StringComparer.OrdinalIgnoreCase)
+            .Take(Math.Max(0, limit))
+            .Select(row => new SearchHit(row.Entry, row.Score))
+            .ToList();
+    }
+}

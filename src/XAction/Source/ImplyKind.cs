@@ -1,0 +1,9 @@
+namespace QuickerRpc.AgentModel.XAction.Source;
+
+/// <summary>How <see cref="ProgramSourceControlImplication.Imply"/> decided a control value.</summary>
+public enum ImplyKind
+{
+    None,
+    Value,
+    Conflict,
+}
