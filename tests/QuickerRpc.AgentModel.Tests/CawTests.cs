@@ -61,7 +61,7 @@ public class CawTests
         var caw = V1ProgramSourceCodec.FromNative(native);
         Assert.Equal("quicker.action.v1", caw["$schema"]);
         Assert.Equal("name", caw["steps"]![1]!["inputs"]!["msg.var"]);
-        Assert.StartsWith("qkrpc:", caw.Value<string>("steps[0].stepId") ?? caw["steps"]![0]!.Value<string>("stepId"));
+        Assert.StartsWith("qkrpc:", caw["steps"]![0]!.Value<string>("stepId"));
         Assert.Equal("text", caw["variables"]![0]!["varType"]);
 
         Assert.True(JToken.DeepEquals(native, V1ProgramSourceCodec.ToNative(caw, native)));
