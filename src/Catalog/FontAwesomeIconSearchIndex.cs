@@ -8,28 +8,18 @@ namespace QuickerRpc.AgentModel.Catalog;
 /// <summary>The process-wide index that <see cref="FontAwesomeIconSearch.Search"/> ranks icons with.</summary>
 public static class FontAwesomeIconSearchIndex
 {
-    private static readonly object Gate = new();
-    private static IReadOnlyList<FontAwesomeIconEntry>? _published;
+    private static volatile IReadOnlyList<FontAwesomeIconEntry>? _published;
 
     /// <summary>Publishes the catalogue, again whenever another catalogue instance is handed in.</summary>
     public static void EnsurePublished(IReadOnlyList<FontAwesomeIconEntry> catalog)
     {
-        if (catalog is null) throw new ArgumentNullException(nameof(catalog));
-        lock (Gate)
-        {
-            _published = catalog;
-        }
+        _published = catalog ?? throw new ArgumentNullException(nameof(catalog));
     }
 
     /// <summary>Entries scoring above 0, highest first, ties by name ignoring case, at most limit.</summary>
     public static IReadOnlyList<SearchHit> Search(string query, int limit)
     {
-        IReadOnlyList<FontAwesomeIconEntry> entries;
-        lock (Gate)
-        {
-            entries = _published ?? throw new InvalidOperationException("No icon catalogue has been published.");
-        }
-
+        var entries = _published ?? throw new InvalidOperationException("No icon catalogue has been published.");
         var normalized = FontAwesomeIconSearch.Normalize(query);
         return entries
             .Select(entry => (Entry: entry, Score: FontAwesomeIconSearch.ComputeScore(entry, normalized)))
