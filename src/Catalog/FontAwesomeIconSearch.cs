@@ -160,7 +160,7 @@ public static class FontAwesomeIconSearch
 
         if (styleNorm.Length > 0
             && normalizedQuery.StartsWith(styleNorm, StringComparison.Ordinal)
-            && nameSpan.Contains(normalizedQuery.AsSpan(), StringComparison.Ordinal))
+            && nameSpan.Contains(normalizedQuery.AsSpan(styleNorm.Length), StringComparison.Ordinal))
         {
             return 70;
         }

@@ -79,18 +79,22 @@ public class CawTests
         Assert.Equal("keep", merged["Variables"]![0]!["HostOnly"]);
         Assert.True(JToken.DeepEquals(native["Steps"]![1], merged["Steps"]![1]));
         Assert.Equal("sub-1", merged["SubPrograms"]![0]!["Id"]);
+
+        var fromSource = V1ProgramSourceCodec.ToNative(edited, baselineCaw: caw);
+        Assert.Equal("name", fromSource["Variables"]![0]!["Key"]);
+        Assert.Equal("helper", fromSource["SubPrograms"]![0]!["Name"]);
     }
 
     [Fact]
     public void NormalizeForSave_keeps_sub_program_ids_from_baseline()
     {
         var baseline = JObject.Parse(@"{""subPrograms"":[{""id"":""sub-1"",""name"":""helper""},{""id"":""sub-2"",""name"":""other""}]}");
-        var caw = JObject.Parse(@"{""subPrograms"":[{""name"":""helper""},{""name"":""fresh""}]}");
+        var caw = JObject.Parse(@"{""subPrograms"":[{""name"":""helper""},{""name"":""fresh""},{},{""name"":""twin""},{""name"":""twin""}]}");
 
         var saved = V1ProgramSourceCodec.NormalizeForSave(caw, baseline);
 
         Assert.Equal("sub-1", saved["subPrograms"]![0]!["id"]);
-        Assert.Matches("^[0-9a-f-]{36}$", saved["subPrograms"]![1]!.Value<string>("id"));
+        Assert.All(saved["subPrograms"]!.Skip(1), sub => Assert.Matches("^[0-9a-f-]{36}$", sub.Value<string>("id")));
         Assert.Null(caw["subPrograms"]![0]!["id"]);
     }
 

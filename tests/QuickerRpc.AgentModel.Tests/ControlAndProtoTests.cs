@@ -69,6 +69,7 @@ public class ControlAndProtoTests
         Assert.NotNull(AgentStepWireAliases.ReadInputMap(step));
         Assert.Equal(new[] { "ifSteps", "stepRunnerKey", "inputParams" }, step.Properties().Select(p => p.Name));
         Assert.Equal("outputParams", AgentStepWireAliases.OutputMapWireSegment((JObject)step["ifSteps"]![0]!));
+        Assert.Equal("sys:log", AgentStepWireAliases.ReadRunnerKey(JObject.Parse(@"{""stepRunnerKey"":null,""key"":""sys:log""}")));
     }
 
     [Fact]

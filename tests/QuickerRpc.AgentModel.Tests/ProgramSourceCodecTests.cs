@@ -108,6 +108,30 @@ $schema: quicker.program.source.v1
         Assert.Equal(CawCanonicalizer.CanonicalizeToText(program), ProgramSourceCodec.RoundtripCawText(program));
     }
 
+    [Fact]
+    public void Decode_reads_block_scalars_quoted_keys_and_empty_first_keys()
+    {
+        var decoded = ProgramSourceCodec.Decode("variables:\n  - desc:\n    key: a\nsteps:\n  - jsscript:\n      \"say \\\"hi\\\"\\n\": x\n"
+            + "      script: |\n        if x:\n        \tpass\n      data:\n        - |\n          one\n          two\n");
+
+        Assert.Equal("a", decoded["variables"]![0]!["key"]);
+        var inputs = (JObject)decoded["steps"]![0]!["inputs"]!;
+        Assert.Equal("x", inputs["say \"hi\"\n"]);
+        Assert.Equal("if x:\n\tpass\n", inputs["script"]);
+        Assert.Equal("one\ntwo\n", inputs["data"]![0]);
+    }
+
+    [Fact]
+    public void Encode_keeps_multiline_text_through_decode()
+    {
+        var program = JObject.Parse(@"{""steps"":[{""key"":""sys:jsscript"",""inputs"":{""script"":""  a\nb"",""data"":""\n""}}]}");
+
+        var yaml = ProgramSourceCodec.Encode(program);
+
+        Assert.Contains("data: |+\n", yaml);
+        Assert.Equal("  a\nb", ProgramSourceCodec.Decode(yaml)["steps"]![0]!["inputs"]!["script"]);
+    }
+
     [Theory]
     [InlineData("steps:\n\t- log: hi\n", "yaml_parse_error", null)]
     [InlineData("steps:\n  - log: &a hi\n", "yaml_alias_forbidden", null)]

@@ -41,14 +41,16 @@ namespace QuickerRpc.AgentModel.XAction.Proto
 
         public static string ReadRunnerKey(JObject step)
         {
-            // Legacy names are checked before short names. The result is an empty string when none
-            // is present.
-            return step["stepRunnerKey"]?.ToString()
-                ?? step["StepRunnerKey"]?.ToString()
-                ?? step["key"]?.ToString()
-                ?? step["Key"]?.ToString()
+            // Legacy names are checked before short names, and a JSON null counts as missing. The
+            // result is an empty string when none is present.
+            return Text(step["stepRunnerKey"])
+                ?? Text(step["StepRunnerKey"])
+                ?? Text(step["key"])
+                ?? Text(step["Key"])
                 ?? string.Empty;
         }
+
+        private static string? Text(JToken? token) => token == null || token.Type == JTokenType.Null ? null : token.ToString();
 
         public static JObject ReadInputMap(JObject step)
         {
@@ -58,9 +60,9 @@ namespace QuickerRpc.AgentModel.XAction.Proto
 
         public static string InputMapWireSegment(JObject step)
         {
-            // The returned segment is always lowercase. It falls back to the legacy name even when
-            // the step has no input map.
-            if (step["inputs"] is JObject || step["Inputs"] is JObject) return "inputs";
+            // The returned segment is always lowercase and names the map ReadInputMap reads. It
+            // falls back to the legacy name even when the step has no input map.
+            if (!(step["inputParams"] is JObject || step["InputParams"] is JObject) && (step["inputs"] is JObject || step["Inputs"] is JObject)) return "inputs";
             return "inputParams";
         }
 
@@ -72,7 +74,7 @@ namespace QuickerRpc.AgentModel.XAction.Proto
 
         public static string OutputMapWireSegment(JObject step)
         {
-            if (step["outputs"] is JObject || step["Outputs"] is JObject) return "outputs";
+            if (!(step["outputParams"] is JObject || step["OutputParams"] is JObject) && (step["outputs"] is JObject || step["Outputs"] is JObject)) return "outputs";
             return "outputParams";
         }
 

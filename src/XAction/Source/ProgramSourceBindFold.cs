@@ -193,10 +193,11 @@ public static class ProgramSourceBindFold
         var result = new JObject();
         foreach (var prop in inputs.Properties())
         {
-            if (allowLegacyInputBag && prop.Name == "in" && prop.Value is JObject inObj)
+            if (allowLegacyInputBag && prop.Name == "in" && prop.Value is JObject inObj && !IsValueForm(inObj))
             {
                 // The inner bag is unfolded without the legacy flag, so an "in" nested inside "in"
-                // is not treated specially.
+                // is not treated specially. A bag that is itself a value form, such as the lit
+                // wrapper FoldMap puts around bind-like data, is expanded below instead.
                 result[prop.Name] = UnfoldMap(inObj);
                 continue;
             }

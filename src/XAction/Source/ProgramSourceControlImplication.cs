@@ -253,11 +253,13 @@ public static class ProgramSourceControlImplication
             return;
         }
 
+        // A nested sub-program's path keeps its parent's prefix, e.g. subPrograms[0].subPrograms[1].steps.
+        var prefix = path.EndsWith("steps", StringComparison.Ordinal) ? path.Substring(0, path.Length - "steps".Length) : string.Empty;
         for (var i = 0; i < subPrograms.Count; i++)
         {
             if (subPrograms[i] is JObject sub)
             {
-                RequireConsistentBranchesRecursive(sub, $"subPrograms[{i}].steps");
+                RequireConsistentBranchesRecursive(sub, $"{prefix}subPrograms[{i}].steps");
             }
         }
     }

@@ -85,7 +85,7 @@ internal static class ProgramSourceLocations
             parts.Add($"path {path}");
         }
 
-        var loc = TryGet(step!);
+        var loc = step is null ? null : TryGet(step);
         if (loc is not null)
         {
             parts.Add($"line {loc.LineNumber}");

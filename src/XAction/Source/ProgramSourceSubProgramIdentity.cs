@@ -55,29 +55,30 @@ namespace QuickerRpc.AgentModel.XAction.Source
                 else if (idToken == null || idToken.Type == JTokenType.Null)
                 {
                     // Only a missing or JSON null id is filled in; an id of another type, or blank
-                    // text, is left untouched.
+                    // text, is left untouched. A missing or shared name matches no earlier sibling,
+                    // so such a sub-program gets a fresh id.
                     if (!string.IsNullOrWhiteSpace(name) && nameCounts[name] == 1)
                     {
                         previousSub = Unique(previousSiblings.Where(candidate => string.Equals(ReadName(candidate), name, StringComparison.Ordinal)));
-                        var previousId = previousSub == null ? string.Empty : ReadId(previousSub);
-                        // Add fails when the earlier id is already taken in the new tree, which
-                        // falls through to a fresh Guid instead of a duplicate.
-                        if (!string.IsNullOrWhiteSpace(previousId) && previousIdCounts.TryGetValue(previousId, out var previousIdCount) && previousIdCount == 1 && usedIds.Add(previousId))
-                        {
-                            id = previousId;
-                        }
-                        else
-                        {
-                            do
-                            {
-                                id = Guid.NewGuid().ToString("D");
-                            } while (!usedIds.Add(id));
-                            // A fresh id means no earlier counterpart, so children are not matched
-                            // against the earlier tree either.
-                            previousSub = null;
-                        }
-                        sub["id"] = id;
                     }
+                    var previousId = previousSub == null ? string.Empty : ReadId(previousSub);
+                    // Add fails when the earlier id is already taken in the new tree, which
+                    // falls through to a fresh Guid instead of a duplicate.
+                    if (!string.IsNullOrWhiteSpace(previousId) && previousIdCounts.TryGetValue(previousId, out var previousIdCount) && previousIdCount == 1 && usedIds.Add(previousId))
+                    {
+                        id = previousId;
+                    }
+                    else
+                    {
+                        do
+                        {
+                            id = Guid.NewGuid().ToString("D");
+                        } while (!usedIds.Add(id));
+                        // A fresh id means no earlier counterpart, so children are not matched
+                        // against the earlier tree either.
+                        previousSub = null;
+                    }
+                    sub["id"] = id;
                 }
                 EnsureIds(sub, previousSub, usedIds, previousIdCounts);
             }

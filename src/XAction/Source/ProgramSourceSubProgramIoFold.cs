@@ -251,9 +251,10 @@ namespace QuickerRpc.AgentModel.XAction.Source
         private static void StripVarPrefix(JObject map, bool inputs)
         {
             var stripped = new JObject();
-            // Ordinal sort makes the outcome independent of property order: a bare key sorts
-            // before its "var:" form, so the prefixed one is kept prefixed rather than merged.
-            foreach (var prop in map.Properties().OrderBy(p => p.Name, StringComparer.Ordinal))
+            // Bare keys go first, then ordinal order, which makes the outcome independent of
+            // property order: a bare key is seen before its "var:" form, so the prefixed one is
+            // kept prefixed rather than merged.
+            foreach (var prop in map.Properties().OrderBy(p => p.Name.StartsWith(VarKeyPrefix, StringComparison.Ordinal)).ThenBy(p => p.Name, StringComparer.Ordinal))
             {
                 var wireKey = prop.Name;
                 if (!wireKey.StartsWith(VarKeyPrefix, StringComparison.Ordinal))

@@ -114,10 +114,12 @@ namespace QuickerRpc.AgentModel.XAction.Source
                     var text = ((JValue)value).Value<string>() ?? string.Empty;
                     if (SourceCompatibility.Contains(text, '\n'))
                     {
-                        // Strings with a leading $= or $$ marker, or with C0 controls other
-                        // than LF, are written double-quoted instead of as a block scalar.
+                        // Strings with a leading $= or $$ marker, with C0 controls other than LF,
+                        // or whose first non-empty line starts with a space (a block scalar takes
+                        // its indent from that line), are written double-quoted instead.
                         if (text.StartsWith("$=", StringComparison.Ordinal) ||
                             text.StartsWith("$$", StringComparison.Ordinal) ||
+                            SourceCompatibility.StartsWith(text.TrimStart('\n'), ' ') ||
                             text.Any(c => c < 0x20 && c != '\n'))
                         {
                             // Block scalars cannot hold other control characters, so any string
@@ -142,7 +144,7 @@ namespace QuickerRpc.AgentModel.XAction.Source
                             header = "|-";
                             content = text;
                         }
-                        else if (trailing == 1)
+                        else if (trailing == 1 && text.Length > 1)
                         {
                             header = "|";
                             content = text.Substring(0, text.Length - 1);
@@ -154,7 +156,8 @@ namespace QuickerRpc.AgentModel.XAction.Source
                         }
 
                         sb.Append(' ').Append(header).Append('\n');
-                        // Here content is empty, so the string is made only of newlines.
+                        // Here content is empty, so the string is made only of newlines and the
+                        // header is "|+", since a clipped block with no content reads as "".
                         if (content.Length == 0)
                         {
                             // A string of newlines only is written as one empty line per newline.
@@ -208,8 +211,8 @@ namespace QuickerRpc.AgentModel.XAction.Source
 
         private static string FormatKey(string key)
         {
-            // The merge key ">>" is written bare, though NeedsQuotes would otherwise quote it for
-            // its leading '>'.
+            // The output-binding key ">>" is written bare, as the source form spells it, though
+            // NeedsQuotes would otherwise quote it for its leading '>'.
             if (key == ">>")
                 return key;
             // Keys are quoted when empty, when they contain a colon, or when they would need

@@ -74,7 +74,7 @@ namespace QuickerRpc.AgentModel.XAction.Source
                     continue;
                 }
 
-                var indent = GetIndent(line);
+                var indent = GetIndent(line, inBlockScalar);
                 var trimmed = line.TrimStart();
 
                 if (inBlockScalar)
@@ -355,6 +355,14 @@ namespace QuickerRpc.AgentModel.XAction.Source
                     continue;
                 }
 
+                if (afterDash == ">" || afterDash == ">-" || afterDash == ">+" || afterDash == "|" || afterDash == "|-" || afterDash == "|+")
+                {
+                    // A block scalar item takes its body from the lines below, indented like a
+                    // key written right after "- ".
+                    arr.Add(ParseBlockScalar(lines, ref index, seqIndent + 2, afterDash));
+                    continue;
+                }
+
                 if (!TryParseInlineKeyValue(afterDash, out var key, out var rest))
                 {
                     var scalarItem = ParseScalar(afterDash);
@@ -369,9 +377,9 @@ namespace QuickerRpc.AgentModel.XAction.Source
 
                 var obj = new JObject();
                 ProgramSourceLocations.Annotate(obj, itemStartLine, itemRawLine, 1, 0);
-                // Children of the first key in "- key:" are expected at the sequence indent plus
-                // two, which lines up with a key written right after "- ".
-                obj[key] = ParseValueOrNested(lines, ref index, rest, seqIndent + 2, itemRawLine, itemStartLine);
+                // Children of the first key in "- key:" must be indented deeper than a key written
+                // right after "- "; a line at that key's column is a sibling key.
+                obj[key] = ParseValueOrNested(lines, ref index, rest, seqIndent + 3, itemRawLine, itemStartLine);
 
                 while (index < lines.Length)
                 {
@@ -523,7 +531,7 @@ namespace QuickerRpc.AgentModel.XAction.Source
                 var peek = StripComment(lines[index]);
                 // A lower-indented line after "key:" gives null instead of taking that line as a
                 // child. A sequence at the same indent as its key is also seen as lower, since
-                // childIndent is the key indent plus two.
+                // childIndent is deeper than the key.
                 if (GetIndent(peek) < childIndent && !string.IsNullOrWhiteSpace(peek))
                 {
                     return JValue.CreateNull();
@@ -588,7 +596,7 @@ namespace QuickerRpc.AgentModel.XAction.Source
                     continue;
                 }
 
-                var indent = GetIndent(raw);
+                var indent = GetIndent(raw, true);
                 // The first non-blank line fixes contentIndent, and it must reach
                 // minContentIndent. A header with no such line produces an empty string that
                 // carries no location.
@@ -617,7 +625,7 @@ namespace QuickerRpc.AgentModel.XAction.Source
 
                 // Whitespace-only lines shorter than contentIndent become empty lines rather than
                 // ending the block.
-                if (GetIndent(raw) < contentIndent && string.IsNullOrWhiteSpace(raw))
+                if (GetIndent(raw, true) < contentIndent && string.IsNullOrWhiteSpace(raw))
                 {
                     block.Add(string.Empty);
                     index++;
@@ -811,6 +819,7 @@ namespace QuickerRpc.AgentModel.XAction.Source
                     if (ch == '\\' && quote == '"' && i < trimmed.Length)
                     {
                         sb.Append(DecodeEscape(trimmed, ref i));
+                        i++;
                         continue;
                     }
 
@@ -1051,7 +1060,7 @@ namespace QuickerRpc.AgentModel.XAction.Source
             return true;
         }
 
-        private static int GetIndent(string line)
+        private static int GetIndent(string line, bool inBlockScalar = false)
         {
             int i = 0;
             while (i < line.Length && line[i] == ' ')
@@ -1059,9 +1068,10 @@ namespace QuickerRpc.AgentModel.XAction.Source
                 i++;
             }
 
-            // Only a tab straight after the leading spaces is rejected. Tabs later in the line,
-            // for example inside values, are allowed.
-            if (i < line.Length && line[i] == '\t')
+            // Only a tab straight after the leading spaces is rejected, and not in block scalar
+            // content, where it is text. Tabs later in the line, for example inside values, are
+            // allowed.
+            if (!inBlockScalar && i < line.Length && line[i] == '\t')
             {
                 throw new ProgramSourceException("yaml_parse_error", "Tabs are not allowed for indentation.");
             }

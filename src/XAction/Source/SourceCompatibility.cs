@@ -9,8 +9,8 @@ namespace QuickerRpc.AgentModel.XAction.Source
 
     /// <summary>
     /// Extension methods supplying char and comparison overloads of string methods for the .NET
-    /// Framework target. The comparison argument of Contains is ignored, which is exact for char
-    /// searches since IndexOf(char) is ordinal.
+    /// Framework target. Contains honours its comparison argument, so 'e' with OrdinalIgnoreCase
+    /// also finds 'E'.
     /// </summary>
     internal static class SourceCompatibility
     {
@@ -31,7 +31,7 @@ namespace QuickerRpc.AgentModel.XAction.Source
 
         public static bool Contains(this string value, char character, StringComparison comparison)
         {
-            return value.IndexOf(character) >= 0;
+            return value.IndexOf(character.ToString(), comparison) >= 0;
         }
 
         public static string Replace(this string value, string oldValue, string newValue, StringComparison comparison)

@@ -174,7 +174,7 @@ namespace QuickerRpc.AgentModel.XAction.Source
                 result["Variables"] = ToVariables(current["variables"] as JArray, oldNative?["Variables"] as JArray, oldCaw?["variables"] as JArray);
             // Equal subprogram arrays (including both missing) leave the baseline native
             // subprograms in place untouched.
-            if (JToken.DeepEquals(current["subPrograms"], oldCaw?["subPrograms"])) return result;
+            if (oldNative != null && JToken.DeepEquals(current["subPrograms"], oldCaw?["subPrograms"])) return result;
             var subs = current["subPrograms"] as JArray;
             if (subs != null)
             {
@@ -340,9 +340,10 @@ namespace QuickerRpc.AgentModel.XAction.Source
             var specialSet = new HashSet<string>(special, StringComparer.Ordinal) { "$schema" };
             foreach (var key in current.Properties().Select(p => p.Name).Concat(oldCaw?.Properties().Select(p => p.Name) ?? Enumerable.Empty<string>()).Distinct(StringComparer.Ordinal))
             {
-                // Only keys whose source value differs from the baseline source are written; a key
-                // removed from the source is removed from native output.
-                if (specialSet.Contains(key) || JToken.DeepEquals(current[key], oldCaw?[key])) continue;
+                // With a baseline native object, only keys whose source value differs from the
+                // baseline source are written; a key removed from the source is removed from native
+                // output.
+                if (specialSet.Contains(key) || (oldNative != null && JToken.DeepEquals(current[key], oldCaw?[key]))) continue;
                 // Source names are mapped back to native names; unknown keys pass through
                 // unchanged.
                 var nativeKey = names.FirstOrDefault(pair => pair.Value == key).Key ?? key;
