@@ -80,7 +80,7 @@ namespace QuickerRpc.AgentModel.XAction.Source
             var result = Rename(native, ProgramFields);
             // Only the root program carries the schema marker; subprograms are recursed with a
             // path and stay unmarked.
-            if (path == "root") result["$schema"] = "quicker.action.v1";
+            if (path == "root") result["$schema"] = ProgramSourceSchemas.ActionV1;
             result["variables"] = FromVariables(result["variables"] as JArray);
             result["steps"] = FromSteps(result["steps"] as JArray, path);
             var subs = result["subPrograms"] as JArray;
@@ -221,22 +221,22 @@ namespace QuickerRpc.AgentModel.XAction.Source
                 if (expandedOld != null) ExpandSubProgram(expandedOld);
                 // Inputs, outputs, child steps and the subprogram sugar keys are handled
                 // separately below; MergeFields must not copy them raw.
-                var result2 = MergeFields(current, oldNative, expandedOld, StepFields, "inputs", "outputs", "ifSteps", "elseSteps", "subProgram", "subProgram.var");
+                var nativeStep = MergeFields(current, oldNative, expandedOld, StepFields, "inputs", "outputs", "ifSteps", "elseSteps", "subProgram", "subProgram.var");
                 if (oldNative == null || !JToken.DeepEquals(current["inputs"], expandedOld?["inputs"]))
-                    result2["InputParams"] = ToInputs(current["inputs"] as JObject, oldNative?["InputParams"] as JObject, expandedOld?["inputs"] as JObject);
-                SetOutputs(result2, current["outputs"], oldNative?["OutputParams"] as JObject, expandedOld?["outputs"]);
+                    nativeStep["InputParams"] = ToInputs(current["inputs"] as JObject, oldNative?["InputParams"] as JObject, expandedOld?["inputs"] as JObject);
+                SetOutputs(nativeStep, current["outputs"], oldNative?["OutputParams"] as JObject, expandedOld?["outputs"]);
                 // Child steps are compared against the unexpanded source values, so expansion has
                 // no effect on branch comparison.
-                SetSteps(result2, "IfSteps", value["ifSteps"] as JArray, oldCaw?["ifSteps"] as JArray, baselineSteps);
-                SetSteps(result2, "ElseSteps", value["elseSteps"] as JArray, oldCaw?["elseSteps"] as JArray, baselineSteps);
+                SetSteps(nativeStep, "IfSteps", value["ifSteps"] as JArray, oldCaw?["ifSteps"] as JArray, baselineSteps);
+                SetSteps(nativeStep, "ElseSteps", value["elseSteps"] as JArray, oldCaw?["elseSteps"] as JArray, baselineSteps);
                 // Generated export IDs never reach native data: the baseline's native StepId is
                 // restored if there was one, otherwise the field is dropped.
                 if (stepId != null && stepId.StartsWith(ExportIdPrefix, StringComparison.Ordinal))
                 {
                     var originalId = oldNative?["StepId"];
-                    if (originalId != null) result2["StepId"] = originalId.DeepClone(); else result2.Remove("StepId");
+                    if (originalId != null) nativeStep["StepId"] = originalId.DeepClone(); else nativeStep.Remove("StepId");
                 }
-                result.Add(result2);
+                result.Add(nativeStep);
             }
             return result;
         }
@@ -510,8 +510,8 @@ namespace QuickerRpc.AgentModel.XAction.Source
         /// Subprograms are paired by position, so this index only holds while native and exported
         /// subprogram lists are in the same order.
         /// </summary>
-        private static void CollectBaselineSteps(JObject native, JObject caw, Dictionary<string, Tuple<JObject, JObject>> index) { var a = new BaselineCollector { index = index }; CollectSteps(native["Steps"] as JArray, caw["steps"] as JArray, ref a); var nativeSubs = native["SubPrograms"] as JArray; var cawSubs = caw["subPrograms"] as JArray; if (cawSubs != null && nativeSubs != null) for (int i = 0; i < cawSubs.Count && i < nativeSubs.Count; i++) { var cs = cawSubs[i] as JObject; var ns = nativeSubs[i] as JObject; if (cs != null && ns != null) CollectBaselineSteps(ns, cs, a.index); } }
-        private static void CollectSteps(JArray originals, JArray exported, ref BaselineCollector a)
+        private static void CollectBaselineSteps(JObject native, JObject caw, Dictionary<string, Tuple<JObject, JObject>> index) { var collector = new BaselineCollector { index = index }; CollectSteps(native["Steps"] as JArray, caw["steps"] as JArray, ref collector); var nativeSubs = native["SubPrograms"] as JArray; var cawSubs = caw["subPrograms"] as JArray; if (cawSubs != null && nativeSubs != null) for (int i = 0; i < cawSubs.Count && i < nativeSubs.Count; i++) { var cawSub = cawSubs[i] as JObject; var nativeSub = nativeSubs[i] as JObject; if (cawSub != null && nativeSub != null) CollectBaselineSteps(nativeSub, cawSub, collector.index); } }
+        private static void CollectSteps(JArray originals, JArray exported, ref BaselineCollector collector)
         {
             if (originals == null || exported == null) return;
             // Native and exported steps are paired by index, which holds because exported arrays
@@ -525,11 +525,11 @@ namespace QuickerRpc.AgentModel.XAction.Source
                 {
                     // A repeated ID across the whole baseline would make matching ambiguous, so
                     // this throws.
-                    if (a.index.ContainsKey(stepId)) throw Invalid("Duplicate baseline step ID: " + stepId);
-                    a.index.Add(stepId, Tuple.Create(original, item));
+                    if (collector.index.ContainsKey(stepId)) throw Invalid("Duplicate baseline step ID: " + stepId);
+                    collector.index.Add(stepId, Tuple.Create(original, item));
                 }
-                CollectSteps(original["IfSteps"] as JArray, item["ifSteps"] as JArray, ref a);
-                CollectSteps(original["ElseSteps"] as JArray, item["elseSteps"] as JArray, ref a);
+                CollectSteps(original["IfSteps"] as JArray, item["ifSteps"] as JArray, ref collector);
+                CollectSteps(original["ElseSteps"] as JArray, item["elseSteps"] as JArray, ref collector);
             }
         }
 
