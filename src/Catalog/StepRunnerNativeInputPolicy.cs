@@ -167,10 +167,9 @@ namespace QuickerRpc.AgentModel.Catalog
                 return text;
             }
 
-            bool boolean = value is bool;
-            if (boolean)
+            if (value is bool boolean)
             {
-                return ((bool)value) ? "true" : "false";
+                return boolean ? "true" : "false";
             }
 
             // Bool is handled first so it becomes lowercase "true" or "false". An enum becomes its
