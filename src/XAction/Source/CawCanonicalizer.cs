@@ -197,7 +197,7 @@ public static class CawCanonicalizer
         {
             // A numeric varType, such as a native code without a name, is a type of its own and is
             // kept; any other non-string varType counts as absent.
-            var varType = variable["varType"] is { Type: JTokenType.String } token ? variable.Value<string>("varType") : null;
+            var varType = variable["varType"] is { Type: JTokenType.String } ? variable.Value<string>("varType") : null;
             var type = variable["type"];
             if (string.IsNullOrWhiteSpace(varType) && type == null && variable["varType"] is not { Type: JTokenType.Integer })
             {
@@ -427,8 +427,7 @@ public static class CawCanonicalizer
                 }
                 else
                 {
-                    // Both branches of the Step case yield MapAlpha, so every non-array child of a
-                    // step gets alphabetical key order.
+                    // Every non-array child of a step gets alphabetical key order.
                     var childKind = kind switch
                     {
                         KeyOrderKind.Root => name switch
@@ -438,9 +437,6 @@ public static class CawCanonicalizer
                             "subPrograms" => KeyOrderKind.Root,
                             _ => KeyOrderKind.MapAlpha,
                         },
-                        KeyOrderKind.Step => name is "inputs" or "outputs"
-                            ? KeyOrderKind.MapAlpha
-                            : KeyOrderKind.MapAlpha,
                         _ => KeyOrderKind.MapAlpha,
                     };
                     ordered[name] = ReorderTree(value, childKind);
