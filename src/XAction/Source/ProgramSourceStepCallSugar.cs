@@ -322,7 +322,7 @@ namespace QuickerRpc.AgentModel.XAction.Source
             sugared = step;
             var key = step.Value<string>("key");
             if (string.IsNullOrEmpty(key) || string.Equals(key, "sys:if", StringComparison.Ordinal)
-                || string.Equals(key, "sys:subprogram", StringComparison.OrdinalIgnoreCase))
+                || string.Equals(key, ProgramSourceSubProgramIoFold.SubProgramRunnerKey, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
